@@ -13,8 +13,8 @@ internal static class Program
     private static int Main()
     {
         // Plugin root = two levels above the directory this host runs from.
-        string dataDir = AppDomain.CurrentDomain.BaseDirectory;
-        string pluginRoot = Path.GetFullPath(Path.Combine(dataDir, "..", ".."));
+        string hostDir = AppDomain.CurrentDomain.BaseDirectory;
+        string pluginRoot = Path.GetFullPath(Path.Combine(hostDir, "..", ".."));
 
         string node = Path.Combine(pluginRoot, "backend", "vendor", "node", "node.exe");
         if (!File.Exists(node))
